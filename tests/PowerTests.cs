@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using IXVEVO.Omen.Core.Common.Utilities;
+using IXVEVO.Omen.VirtualAudio.VadRedirectHelper;
+using Microsoft.Win32;
+using Xunit;
+
+namespace VadRedirectHelper.Tests
+{
+    public class PowerTests : StandInFolder
+    {
+        private string Recording => Path.Combine(Folder, "recording");
+
+        private void StartBothPipelines()
+        {
+            WriteSettings("{Microphone:'USB',Speaker:'Realtek'}");
+            Task.WaitAll((Task)Call("StartMicrophoneProcessing"), (Task)Call("StartSpeakerProcessing"));
+            WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)", "speaker: running|Speakers (Realtek(R) Audio)");
+        }
+
+        [Fact]
+        public void RecordingFromTheVirtualMicrophoneStartsItsPipelineAndStoppingStopsIt()
+        {
+            WriteSettings("{Microphone:'USB'}");
+            Call("StartHpVadMicRecordingMonitor");
+
+            File.Create(Recording).Dispose();
+            WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)");
+            File.Delete(Recording);
+            WaitForFile("pipelines", "microphone: stopped");
+        }
+
+        [Fact]
+        public void SuspendStopsBothPipelinesAndResumeRestartsOnlyTheSpeaker()
+        {
+            StartBothPipelines();
+
+            Program.SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+            WaitForFile("pipelines", "microphone: stopped", "speaker: stopped");
+            Program.SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Resume));
+            WaitForFile("pipelines", "microphone: stopped", "speaker: running|Speakers (Realtek(R) Audio)");
+        }
+
+        [Fact]
+        public void ModernStandbySuspendStopsBothPipelinesAndResumeRestartsTheRecordedMicrophone()
+        {
+            // Main's subscription, and the callback as the system calls it.
+            ModernStandbyEvent.Instance.PowerModeChanged += (EventHandler<ModernStandbyEvent.ModernStandbyEventHandler>)Delegate.CreateDelegate(
+                typeof(EventHandler<ModernStandbyEvent.ModernStandbyEventHandler>), typeof(Program).GetMethod("ModernStandbyEvent_PowerhModeChanged", BindingFlags.NonPublic | BindingFlags.Static));
+            Delegate callback = (Delegate)typeof(ModernStandbyEvent).GetField("_callback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ModernStandbyEvent.Instance);
+
+            File.Create(Recording).Dispose();
+            StartBothPipelines();
+            try
+            {
+                // A recording monitor that another test started sees the file within 200 ms.
+                Thread.Sleep(500);
+                callback.DynamicInvoke(IntPtr.Zero, 0x4u, IntPtr.Zero);
+                WaitForFile("pipelines", "microphone: stopped", "speaker: stopped");
+                callback.DynamicInvoke(IntPtr.Zero, 0x12u, IntPtr.Zero);
+                WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)", "speaker: running|Speakers (Realtek(R) Audio)");
+            }
+            finally
+            {
+                // Leaves such a monitor not recording, as the next test expects.
+                File.Delete(Recording);
+                Thread.Sleep(500);
+            }
+        }
+    }
+}
