@@ -39,10 +39,10 @@ namespace VadRedirectHelper.Tests
         }
 
         [Fact]
-        public void UnpluggingTheChosenSpeakerMovesItsPipelineToTheFirstSpeaker()
+        public async Task UnpluggingTheChosenSpeakerMovesItsPipelineToTheFirstSpeaker()
         {
             WriteSettings("{Speaker:'Headphones'}");
-            ((Task)Call("StartSpeakerProcessing")).Wait();
+            await (Task)Call("StartSpeakerProcessing");
             Assert.True((bool)Call("InitAduioDeviceNotification"));
 
             EditEndpoints("speaker-usb|Render|Active", "speaker-usb|Render|Unplugged");

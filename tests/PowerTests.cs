@@ -14,10 +14,10 @@ namespace VadRedirectHelper.Tests
     {
         private string Recording => Path.Combine(Folder, "recording");
 
-        private void StartBothPipelines()
+        private async Task StartBothPipelines()
         {
             WriteSettings("{Microphone:'USB',Speaker:'Realtek'}");
-            Task.WaitAll((Task)Call("StartMicrophoneProcessing"), (Task)Call("StartSpeakerProcessing"));
+            await Task.WhenAll((Task)Call("StartMicrophoneProcessing"), (Task)Call("StartSpeakerProcessing"));
             WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)", "speaker: running|Speakers (Realtek(R) Audio)");
         }
 
@@ -34,9 +34,9 @@ namespace VadRedirectHelper.Tests
         }
 
         [Fact]
-        public void SuspendStopsBothPipelinesAndResumeRestartsOnlyTheSpeaker()
+        public async Task SuspendStopsBothPipelinesAndResumeRestartsOnlyTheSpeaker()
         {
-            StartBothPipelines();
+            await StartBothPipelines();
 
             Program.SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
             WaitForFile("pipelines", "microphone: stopped", "speaker: stopped");
@@ -45,7 +45,7 @@ namespace VadRedirectHelper.Tests
         }
 
         [Fact]
-        public void ModernStandbySuspendStopsBothPipelinesAndResumeRestartsTheRecordedMicrophone()
+        public async Task ModernStandbySuspendStopsBothPipelinesAndResumeRestartsTheRecordedMicrophone()
         {
             // Main's subscription, and the callback as the system calls it.
             ModernStandbyEvent.Instance.PowerModeChanged += (EventHandler<ModernStandbyEvent.ModernStandbyEventHandler>)Delegate.CreateDelegate(
@@ -53,7 +53,7 @@ namespace VadRedirectHelper.Tests
             Delegate callback = (Delegate)typeof(ModernStandbyEvent).GetField("_callback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ModernStandbyEvent.Instance);
 
             File.Create(Recording).Dispose();
-            StartBothPipelines();
+            await StartBothPipelines();
             try
             {
                 // A recording monitor that another test started sees the file within 200 ms.
