@@ -44,7 +44,8 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
         private static readonly Mutex _microphoneProcessingMutex = new Mutex();
         private static string _captureDevice = string.Empty;
         /// <summary>
-        /// Last polled recording state of the virtual mic; only the monitor timer writes it.
+        /// Last polled recording state of the virtual mic; the monitor timer writes it, and resume
+        /// clears it once the mic is stopped.
         /// </summary>
         private static bool _recordingState = false;
 
@@ -320,6 +321,10 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
                 {
                     _captureDevice = GetActiveMicrophone();
                     NativeInvoker.StartMicrophoneProcessing(_captureDevice, effect, intensity);
+                }
+                catch (Exception ex)
+                {
+                    OMENEventSource.Log.Error($"StartMicrophoneProcessing() exception = {ex}");
                 }
                 finally
                 { 
@@ -800,6 +805,8 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
                     var mic_resume = StopMicrophoneProcessing();
                     RestartSpeakerProcessing().Wait();
                     mic_resume.Wait();
+                    // The mic is stopped now, so the monitor sees an ongoing recording as new.
+                    _recordingState = false;
                     OMENEventSource.Log.Info("Stop App Monitor - Power Resume Out");
                     break;
                 case PowerModes.StatusChange:

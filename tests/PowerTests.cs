@@ -21,11 +21,25 @@ namespace VadRedirectHelper.Tests
             WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)", "speaker: running|Speakers (Realtek(R) Audio)");
         }
 
+        private static bool _monitorStarted;
+
+        /// <summary>
+        /// Starts the recording monitor as Main does, once for all the tests.
+        /// </summary>
+        private static void StartRecordingMonitor()
+        {
+            if (!_monitorStarted)
+            {
+                Call("StartHpVadMicRecordingMonitor");
+                _monitorStarted = true;
+            }
+        }
+
         [Fact]
         public void RecordingFromTheVirtualMicrophoneStartsItsPipelineAndStoppingStopsIt()
         {
             WriteSettings("{Microphone:'USB'}");
-            Call("StartHpVadMicRecordingMonitor");
+            StartRecordingMonitor();
 
             File.Create(Recording).Dispose();
             WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)");
@@ -34,7 +48,7 @@ namespace VadRedirectHelper.Tests
         }
 
         [Fact]
-        public async Task SuspendStopsBothPipelinesAndResumeRestartsOnlyTheSpeaker()
+        public async Task SuspendStopsBothPipelinesAndResumeRestartsTheSpeakerAndLeavesTheMicrophoneToTheMonitor()
         {
             await StartBothPipelines();
 
@@ -42,6 +56,23 @@ namespace VadRedirectHelper.Tests
             WaitForFile("pipelines", "microphone: stopped", "speaker: stopped");
             Program.SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Resume));
             WaitForFile("pipelines", "microphone: stopped", "speaker: running|Speakers (Realtek(R) Audio)");
+
+            // A recording that goes on over sleep gets its microphone back from the monitor.
+            StartRecordingMonitor();
+            File.Create(Recording).Dispose();
+            try
+            {
+                WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)");
+                Program.SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                WaitForFile("pipelines", "microphone: stopped", "speaker: stopped");
+                Program.SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Resume));
+                WaitForFile("pipelines", "microphone: running|Microphone (USB Audio Device)", "speaker: running|Speakers (Realtek(R) Audio)");
+            }
+            finally
+            {
+                File.Delete(Recording);
+                WaitForFile("pipelines", "microphone: stopped");
+            }
         }
 
         [Fact]
