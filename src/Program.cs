@@ -136,9 +136,9 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
             // and both are awaited before the process returns.
             Application.Run();
 
-            var stopProc = StopSpeakerProcessing();
+            var stopSpeaker = StopSpeakerProcessing();
             var stopMic = StopMicrophoneProcessing();
-            stopProc.Wait();
+            stopSpeaker.Wait();
             stopMic.Wait();
 
             OMENEventSource.Log.Info("----- program exits");
@@ -794,9 +794,9 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
             {
                 case PowerModes.Suspend:
                     OMENEventSource.Log.Info("Stop App Monitor - Power Suspend In");
-                    var prov_suspend = StopSpeakerProcessing();
+                    var speaker_suspend = StopSpeakerProcessing();
                     var mic_suspend = StopMicrophoneProcessing();
-                    prov_suspend.Wait();
+                    speaker_suspend.Wait();
                     mic_suspend.Wait();
                     OMENEventSource.Log.Info("Stop App Monitor - Power Suspend Out");
                     break;
@@ -825,9 +825,9 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
             {
                 case ModernStandbyEvent.ModernStandbyEventHandler.S0Suspend:
                     OMENEventSource.Log.Info("Stop App Monitor - Power S0Suspend In");
-                    var prov_suspend = StopSpeakerProcessing();
+                    var speaker_suspend = StopSpeakerProcessing();
                     var mic_suspend = StopMicrophoneProcessing();
-                    prov_suspend.Wait();
+                    speaker_suspend.Wait();
                     mic_suspend.Wait();
                     OMENEventSource.Log.Info("Stop App Monitor - Power S0Suspend Out");
                     break;
