@@ -245,7 +245,7 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
 
             // The virtual device is removed from the list so the virtual mic is never routed into
             // itself.
-            List<string> micList = AudioDevices.QueryCaptureDevicesName().ToList().FindAll(x => !x.Contains("OMEN Cam & Voice"))?.ToList();
+            List<string> micList = AudioDevices.QueryCaptureDevicesName().FindAll(x => !x.Contains("OMEN Cam & Voice"));
 
             micList?.ForEach(x => {
                 // A substring match, so a stored name can match several devices; the last match
@@ -474,7 +474,7 @@ namespace IXVEVO.Omen.VirtualAudio.VadRedirectHelper
             int index = 0;
             int count = 0;
 
-            List<string> speakerList = AudioDevices.QueryRenderDevicesV2().FindAll(x => !x.ProductName.Contains("OMEN Cam & Voice"))?.Select(x => x.ProductName).ToList();
+            List<string> speakerList = AudioDevices.QueryRenderDevicesV2().FindAll(x => !x.ProductName.Contains("OMEN Cam & Voice")).Select(x => x.ProductName).ToList();
             speakerList?.ForEach(x => {
                 index = x.Contains(AudioStorageDataHelper.Instance.Speaker) && AudioStorageDataHelper.Instance.Speaker != string.Empty ? count : index;
                 count++;
